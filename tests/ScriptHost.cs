@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using GustFront;
 
-// Runs script modules on a plain GustFront engine; Out(value) records what a script reports.
+// Runs script modules on a plain GustFront engine, with the commands of every plugin.
 public class ScriptHost : ScriptEngine {
 	public static readonly ScriptManager Manager = NewManager();
-	public readonly List<object> Output = new List<object>();
+	public List<object> Output { get { return TestCommands.Output; } }
 	public int EndedProcesses;
 
 	static ScriptManager NewManager() { var m = new ScriptManager(null); m.Fire(); return m; }
@@ -21,6 +21,7 @@ public class ScriptHost : ScriptEngine {
 
 	public static List<object> Run(string script) {
 		var host = new ScriptHost();
+		host.Output.Clear();
 		host.BeginProcess(Module(script), new ScriptValue[0]);
 		for(int i = 0; i < 100 && host.EndedProcesses == 0; i++) { host.Step(); }
 		return host.Output;
@@ -29,10 +30,4 @@ public class ScriptHost : ScriptEngine {
 	public void Step() { TickAllProcess(TimeSpan.FromMilliseconds(16)); }
 
 	protected override void EndProcess(ActionProcessInfo api) { base.EndProcess(api); EndedProcesses++; }
-
-	protected override IDictionary<string, CommandImpl> GetCommandMap() {
-		var map = new Dictionary<string, CommandImpl>(base.GetCommandMap());
-		map["Out"] = p => { foreach(var v in p) { Output.Add(v.Instance); } return null; };
-		return map;
-	}
 }

@@ -33,6 +33,7 @@ public class ScriptRuleTests {
 	[Fact]
 	public void YieldResumesWhereItStopped() {
 		var host = new ScriptHost();
+		host.Output.Clear();
 		host.BeginProcess(ScriptHost.Module("i = 0\nwhile i < 3\n  i = i + 1\n  if i % 2 == 0\n    Out(\"even\")\n  else\n    Out(i)\n  end\n  yield\nend\nOut(\"done\" + i, not false and 1 == 1.0, 7 / 2, 7 / 2.0)"), null);
 		host.Step();
 		Assert.Equal(new object[] { 1 }, host.Output.ToArray());

@@ -1,7 +1,7 @@
 using System.Drawing;
 
 using VectorBGRA = SharpDX.ColorBGRA;
-using VectorInt = SharpDX.Rectangle;
+using VectorInt = SharpDX.Mathematics.Interop.RawRectangle;
 using VectorFloat2 = SharpDX.Vector2;
 using VectorFloat3 = SharpDX.Vector3;
 
@@ -9,8 +9,8 @@ namespace RVII {
 	public static class GSConv {
 		public static VectorBGRA Color(Color c) { return new VectorBGRA(c.R, c.G, c.B, c.A); }
 		/// <summary>
-		/// SharpDX.Rectangle takes left, top, right and bottom, not width and height, so the edges
-		/// are passed here.
+		/// RawRectangle takes left, top, right and bottom, not width and height, so the edges are
+		/// passed here.
 		/// </summary>
 		public static VectorInt Rectangle(Rectangle r) { return new VectorInt(r.Left, r.Top, r.Right, r.Bottom); }
 		public static VectorFloat2 Vector2(Point p) { return new VectorFloat2(p.X, p.Y); }

@@ -8,6 +8,7 @@ using SharpDX;
 using SharpDX.Direct3D9;
 using SharpDX.XACT3;
 using SDCore = SharpDX.Direct3D9;
+using Action = GustFront.Action;
 
 namespace RVII {
 	using Color = System.Drawing.Color;

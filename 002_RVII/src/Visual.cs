@@ -5,7 +5,7 @@ using System.Drawing;
 using SharpDX;
 using SharpDX.Direct3D9;
 using VectorFloat2 = SharpDX.Vector2;
-using VectorInt = SharpDX.Rectangle;
+using VectorInt = SharpDX.Mathematics.Interop.RawRectangle;
 using Color = System.Drawing.Color;
 using Rectangle = System.Drawing.Rectangle;
 using Point = System.Drawing.Point;

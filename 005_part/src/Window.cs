@@ -9,7 +9,7 @@ using SD9 = SharpDX.Direct3D9;
 
 using GustFront;
 using Action = GustFront.Action;
-using StringAlignment = RVII.StringAlignment;
+using StringAlignment = System.Drawing.StringAlignment;
 
 public class Window: IHasCommand {
 	/// <summary>
