@@ -45,14 +45,14 @@ public class GameTests {
 	public void SaveSlotsKeepEveryElementType() {
 		string types = "{\"Texture\", \"Shader\", \"WaveBank\", \"Note\"}";
 		string log = GameHost.Play(
-			"types = " + types + "\ni = 1\nwhile i <= 4\n  LoadData(1, types[i], \"e\" + i + \".ini\")\n  SaveData(12, types[i], \"Sub/s\" + i + \".ini\")\n  i = i + 1\nend\n"
-			+ "i = 1\nwhile i <= 4\n  Out(LoadData(12, types[i], \"Sub/s\" + i + \".ini\")[1].Path)\n  i = i + 1\nend\nOut(GetShaderParam(S_ONE, \"Count\"), N_ONE.Path)",
+			"types = " + types + "\ni = 1\nwhile i <= 4\n  LoadData(1, types[i], \"e\" + i + \".ini\")\n  i = i + 1\nend\nN_ONE.Path = {1, \"two\"}\n"
+			+ "i = 1\nwhile i <= 4\n  SaveData(12, types[i], \"Sub/s\" + i + \".ini\")\n  i = i + 1\nend\nN_ONE.Path = \"after\"\n"
+			+ "i = 1\nwhile i <= 4\n  LoadData(12, types[i], \"Sub/s\" + i + \".ini\")\n  i = i + 1\nend\nOut(T_ONE.Path, S_ONE.Path, W_ONE.Path, GetShaderParam(S_ONE, \"Count\"), N_ONE.Path)",
 			"Data/Slot01/e1.ini", "[T_ONE]\nPath = \"t.png\"\n", "Data/Slot01/e2.ini", "[S_ONE]\nPath = \"s.fx\"\n",
-			"Data/Slot01/e3.ini", "[W_ONE]\nPath = \"w.xwb\"\nIsStreaming = false\n", "Data/Slot01/e4.ini", "[N_ONE]\nPath = {1, \"two\"}\n",
+			"Data/Slot01/e3.ini", "[W_ONE]\nPath = \"w.xwb\"\nIsStreaming = false\n", "Data/Slot01/e4.ini", "[N_ONE]\nPath = \"n\"\n",
 			"s.fx", "int Count = 3;\n");
-		Assert.Equal(new object[] { "t.png", "s.fx", "w.xwb" }, GameHost.Output.Take(3).ToArray());
-		Assert.Equal(3, GameHost.Output[4]);
-		Assert.Equal(new object[] { 1, "two" }, ((System.Collections.IList)GameHost.Output[5]).Cast<object>().ToArray());
+		Assert.Equal(new object[] { "t.png", "s.fx", "w.xwb", 3 }, GameHost.Output.Take(4).ToArray());
+		Assert.Equal(new object[] { 1, "two" }, ((System.Collections.IList)GameHost.Output[4]).Cast<object>().ToArray());
 		Assert.True(File.Exists(Path.Combine(Environment.CurrentDirectory, "Data", "Slot12", "Sub", "s4.ini")));
 	}
 
@@ -72,5 +72,60 @@ public class GameTests {
 			"Data/Slot01/s.ini", "[S_GLOW]\nPath = \"glow.fx\"\n", "glow.fx", fx));
 		Assert.Contains("Script/Boot.txt(8): 取得できない種類のパラメータです。", e.Message);
 		Assert.Equal(new object[] { true, 3, 0.5f, "glow", false, 7, 2.0f, "dim" }, GameHost.Output.ToArray());
+	}
+
+	[Fact]
+	public void SoundVolumesBanksAndCues() {
+		var e = Assert.Throws<Exception>(() => GameHost.Play("SetVolume(\"Music\", 50)\nLoadData(1, \"WaveBank\", \"w.ini\")\n"
+			+ "Out(LoadWaveBank(W_MEM), LoadWaveBank(W_MEM), LoadWaveBank(W_STREAM), UnloadWaveBank(W_MEM), UnloadWaveBank(W_MEM))\n"
+			+ "cue = PlayAudio(\"Title\")\nOut(cue.Name, cue.IsPlaying)\ncue.Pause\nOut(cue.IsPaused)\ncue.Resume\nOut(cue.IsPlaying)\n"
+			+ "cue.SetVariable(1, 0.25)\nOut(cue.GetVariable(1))\ncue.Stop(0)\nOut(cue.IsStopped)\nSetVolume(\"Nope\", 10)",
+			"Data/Slot01/w.ini", "[W_MEM]\nPath = \"mem.xwb\"\nIsStreaming = false\n[W_STREAM]\nPath = \"stream.xwb\"\nIsStreaming = true\nOffset = 0\nPacket = 64\n",
+			"mem.xwb", "wave", "stream.xwb", "wave"));
+		Assert.Equal(new object[] { true, false, true, true, false, "Title", true, true, true, 0.25f, true }, GameHost.Output.ToArray());
+		Assert.Contains("Script/Boot.txt(14)", e.Message);
+		Assert.IsType<ArgumentOutOfRangeException>(e.InnerException);
+	}
+
+	[Fact]
+	public void KeysReachTheInputStateThroughTheButtonMap() {
+		GameHost.Play("Key(90, false)\nyield\nKey(90, true)\nyield\nOut(GetInputState(), GetPreviousInputState())\nyield\nOut(GetInputState(), GetPreviousInputState())\n"
+			+ "Key(90, false)\nyield\nOut(GetInputState(), GetPreviousInputState())\n"
+			+ "MapButtonToInput(1, 8)\nMapKeyToButton(81, 1)\nKey(81, true)\nyield\nOut(GetInputState())\nKey(81, false)\nMapButtonToInput(4, 8)\nMapKeyToButton(90, 1)\nyield\n"
+			+ "SetInputInterval(5, 4, 3)\nKey(90, true)\nyield\nn = 1\nedges = \"\"\nwhile n <= 10\n  if TestBit(GetInputState(), 16) and not TestBit(GetPreviousInputState(), 16)\n    edges = edges + \" \" + n\n  end\n"
+			+ "  n = n + 1\n  yield\nend\nOut(edges)\nKey(90, false)\nSetInputInterval(5, 0, 0)");
+		Assert.Equal(new object[] { 16, 0, 16, 16, 0, 16, 144, " 1 4 6 8 10" }, GameHost.Output.ToArray());
+	}
+
+	[Fact]
+	public void ScreenSizeAndNoFullScreen() {
+		var e = Assert.Throws<Exception>(() => GameHost.Play("s = GetScreenSize()\nOut(s.X, s.Y)\nToggleFullScreen()"));
+		Assert.Equal(new object[] { 640, 480 }, GameHost.Output.ToArray());
+		Assert.IsType<NotSupportedException>(e.InnerException);
+	}
+
+	[Fact]
+	public void ScriptWindowsDrawThroughVisual() {
+		string log = GameHost.Play("LoadData(1, \"Texture\", \"t.ini\")\nLoadTexture(T_IMG)\nfull = CreatePanel()\nOut(full.Width, full.Height, full.ClientWidth)\n"
+			+ "p = CreatePanel(10, 20, 200, 100)\np.AddBackColor(0, 0, 200, 100, -16776961)\np.AddForeColor(0, 90, 200, 10, 2147483647)\n"
+			+ "fill = CreateFill(5, 5, 50, 20, -65536)\nlab = CreateLabel(3, 4, F_MAIN, -1, \"Hi\")\nbox = CreateLabel(0, 0, 100, 30, 1, 2, F_MAIN, -256, \"Box\")\n"
+			+ "p.Add(fill)\np.Add(lab)\np.Add(box)\nOut(box.LineAlignment, box.Alignment, lab.Text, lab.Font == F_MAIN)\nbox.Alignment = 0\nlab.Text = \"Ho\"\nlab.Font = F_MAIN\n"
+			+ "img = CreateImage(T_IMG, 30, 40)\nimg2 = CreateImage(T_IMG, 0, 0, 64, 64)\nimg3 = CreateImage(T_IMG, 1, 2, 32, 0, 16, 16)\nimg4 = CreateImage(T_IMG, 0, 0, 32, 32, 0, 0, 16, 16)\n"
+			+ "Out(img.X, img.Y, img.Width, img3.Width, img3.SrcX, img4.SrcWidth)\nimg3.SrcX = 48\np.Add(img3)\nc = p.Children\nOut(c[1] == fill, c[4] == img3)\n"
+			+ "p.Remove(fill)\nfull.Add(fill)\nOut(p.Children[1] == lab, fill.Parent == full)\np.X = 15\np.Color = -2130706433\np.SetClientBounds(0, 0, 150, 80)\n"
+			+ "Out(p.X, p.ClientWidth, p.Color, lab.Text)\nwrap = CreatePanel(img2)\nOut(wrap.Width, img2.Parent == wrap)\nimg2.Visible = false\nyield\np.Dispose()\nyield\nOut(p.Children)",
+			"Data/Slot01/t.ini", "[T_IMG]\nPath = \"" + Png(96, 64).Replace("\\", "\\\\") + "\"\n");
+		Assert.Equal(new object[] { 640, 480, 640, 1, 2, "Hi", true, 30, 40, 96, 16, 32, 16, true, true, true, true, 15, 150, -2130706433, "Ho", 64, true }, GameHost.Output.Take(23).ToArray());
+		Assert.Empty((System.Collections.IList)GameHost.Output[23]);
+		string frame = log.Split(new[] { "frame: " }, StringSplitOptions.None).First(f => f.Contains("800000FF"));
+		Assert.Contains("draw 640x480 1x1 src=all pos=(5,5) scale=(50,20) color=FFFF0000", frame);
+		Assert.Contains("draw 640x480 640x480 src=(0,0,640,480) pos=(0,0) scale=(1,1) color=FFFFFFFF", frame);
+		Assert.Contains("draw 640x480 1x1 src=all pos=(15,20) scale=(200,100) color=800000FF", frame);
+		Assert.Matches(@"draw 640x480 mr_\w+\.png src=\(48,0,64,16\) pos=\(1,2\) scale=\(1,1\) color=FFFFFFFF", frame);
+		Assert.Equal(2, Lines(frame, "draw 640x480 32x").Length + Lines(frame, "draw 640x480 64x").Length);
+		Assert.Contains("draw 640x480 640x480 src=(0,0,150,80) pos=(15,20) scale=(1,1) color=80FFFFFF", frame);
+		Assert.Contains("draw 640x480 1x1 src=all pos=(15,110) scale=(200,10) color=3FFFFFFF", frame);
+		Assert.Contains("draw 640x480 640x480 src=(0,0,64,64) pos=(0,0) scale=(1,1) color=FFFFFFFF", frame);
+		Assert.DoesNotContain("src=(0,0,64,64) pos=(0,0) scale=(1,1) color=FFFFFFFF\ndraw 640x480 mr_", frame);
 	}
 }
