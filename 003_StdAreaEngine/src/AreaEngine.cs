@@ -5,6 +5,7 @@ using GustFront;
 using System.Drawing;
 
 using RVII;
+using StdAreaEngine;
 using SharpDX;
 using SharpDX.Direct3D9;
 using ActionProcessInfo = GustFront.ScriptEngine.ActionProcessInfo;
@@ -386,7 +387,7 @@ public class AreaEngine : RVIIEngine {
   }
 
   /// <summary>
-  /// X and Y here are the actor's Source plus the cell offset times 32. Z is snapped down to a
+  /// X and Y here are the actor's Source plus the part's cell offset. Z is snapped down to a
   /// multiple of 5. moverFloor starts at 99, so a part higher than 99 still leaves it at 99.
   /// </summary>
   private IList<GeometryData> GetActorGeometry(IActor theActor, out int moverFloor, out int moverCeiling) {
@@ -396,8 +397,8 @@ public class AreaEngine : RVIIEngine {
     foreach (GeometryData geometry in theActor.GetCurrentGeometry()) {
       var location = theActor.Bounds;
       GeometryData newItem = new GeometryData(theActor);
-      newItem.X = location.X.Source + geometry.X * 32;
-      newItem.Y = location.Y.Source + geometry.Y * 32;
+      newItem.X = location.X.Source + geometry.X;
+      newItem.Y = location.Y.Source + geometry.Y;
       // Integer division snaps down to the 5-unit layer. For example, 13 becomes 10; negative
       // values truncate toward zero.
       newItem.Z = (location.Z.Source + geometry.Z) / 5 * 5;
@@ -571,8 +572,8 @@ public class AreaEngine : RVIIEngine {
   }
 
   /// <summary>
-  /// Returns true when the move to location is allowed. Stepping to a cell with no ground at Z 0 is
-  /// always allowed, and thereZ is then left at 0.
+  /// Returns true when the move to location collides. Stepping to a cell with no ground at Z 0
+  /// always collides, and thereZ is then left at 0.
   /// </summary>
   private bool TestCollision(IActor theActor, Point location, out IActor thereActor, out int thereZ) {
     int theActorFloor, theActorCeiling;
