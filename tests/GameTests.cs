@@ -43,17 +43,19 @@ public class GameTests {
 
 	[Fact]
 	public void SaveSlotsKeepEveryElementType() {
-		string types = "{\"Texture\", \"Shader\", \"WaveBank\", \"Note\"}";
+		// Elements stay filed for the whole process, so every test names its effect file s.fx.
+		string types = "{\"Texture\", \"Shader\", \"WaveBank\", \"Note\", \"Hero\"}";
 		string log = GameHost.Play(
-			"types = " + types + "\ni = 1\nwhile i <= 4\n  LoadData(1, types[i], \"e\" + i + \".ini\")\n  i = i + 1\nend\nN_ONE.Path = {1, \"two\"}\n"
-			+ "i = 1\nwhile i <= 4\n  SaveData(12, types[i], \"Sub/s\" + i + \".ini\")\n  i = i + 1\nend\nN_ONE.Path = \"after\"\n"
-			+ "i = 1\nwhile i <= 4\n  LoadData(12, types[i], \"Sub/s\" + i + \".ini\")\n  i = i + 1\nend\nOut(T_ONE.Path, S_ONE.Path, W_ONE.Path, GetShaderParam(S_ONE, \"Count\"), N_ONE.Path)",
+			"types = " + types + "\ni = 1\nwhile i <= 5\n  LoadData(1, types[i], \"e\" + i + \".ini\")\n  i = i + 1\nend\nN_ONE.Path = {1, \"two\"}\nH_SAVE.Y = 4\n"
+			+ "i = 1\nwhile i <= 5\n  SaveData(12, types[i], \"Sub/s\" + i + \".ini\")\n  i = i + 1\nend\nN_ONE.Path = \"after\"\nH_SAVE.Y = 9\n"
+			+ "i = 1\nwhile i <= 5\n  LoadData(12, types[i], \"Sub/s\" + i + \".ini\")\n  i = i + 1\nend\nOut(T_ONE.Path, S_ONE.Path, W_ONE.Path, GetShaderParam(S_ONE, \"Count\"), N_ONE.Path, H_SAVE.Y, H_SAVE.Visible)",
 			"Data/Slot01/e1.ini", "[T_ONE]\nPath = \"t.png\"\n", "Data/Slot01/e2.ini", "[S_ONE]\nPath = \"s.fx\"\n",
-			"Data/Slot01/e3.ini", "[W_ONE]\nPath = \"w.xwb\"\nIsStreaming = false\n", "Data/Slot01/e4.ini", "[N_ONE]\nPath = \"n\"\n",
+			"Data/Slot01/e3.ini", "[W_ONE]\nPath = \"w.xwb\"\nIsStreaming = false\n", "Data/Slot01/e4.ini", "[N_ONE]\nPath = \"n\"\n", "Data/Slot01/e5.ini", "[H_SAVE]\nX = 3\nVisible = false\n",
 			"s.fx", "int Count = 3;\n");
 		Assert.Equal(new object[] { "t.png", "s.fx", "w.xwb", 3 }, GameHost.Output.Take(4).ToArray());
 		Assert.Equal(new object[] { 1, "two" }, ((System.Collections.IList)GameHost.Output[4]).Cast<object>().ToArray());
-		Assert.True(File.Exists(Path.Combine(Environment.CurrentDirectory, "Data", "Slot12", "Sub", "s4.ini")));
+		Assert.Equal(new object[] { 4, false }, GameHost.Output.Skip(5).ToArray());
+		Assert.True(File.Exists(Path.Combine(Environment.CurrentDirectory, "Data", "Slot12", "Sub", "s5.ini")));
 	}
 
 	[Fact]
@@ -69,7 +71,7 @@ public class GameTests {
 		var e = Assert.Throws<Exception>(() => GameHost.Play("LoadData(1, \"Shader\", \"s.ini\")\nOut(GetShaderParam(S_GLOW, \"Enabled\"), GetShaderParam(S_GLOW, \"Count\"), GetShaderParam(S_GLOW, \"Gain\"), GetShaderParam(S_GLOW, \"Label\"))\n"
 			+ "SetShaderParam(S_GLOW, \"Enabled\", false)\nSetShaderParam(S_GLOW, \"Count\", 7)\nSetShaderParam(S_GLOW, \"Gain\", 2)\nSetShaderParam(S_GLOW, \"Label\", \"dim\")\n"
 			+ "Out(GetShaderParam(S_GLOW, \"Enabled\"), GetShaderParam(S_GLOW, \"Count\"), GetShaderParam(S_GLOW, \"Gain\"), GetShaderParam(S_GLOW, \"Label\"))\nGetShaderParam(S_GLOW, \"Tex\")",
-			"Data/Slot01/s.ini", "[S_GLOW]\nPath = \"glow.fx\"\n", "glow.fx", fx));
+			"Data/Slot01/s.ini", "[S_GLOW]\nPath = \"s.fx\"\n", "s.fx", fx));
 		Assert.Contains("Script/Boot.txt(8): 取得できない種類のパラメータです。", e.Message);
 		Assert.Equal(new object[] { true, 3, 0.5f, "glow", false, 7, 2.0f, "dim" }, GameHost.Output.ToArray());
 	}

@@ -352,10 +352,10 @@ public class AreaEngine : RVIIEngine {
               (d.X - viewBounds.X) * 2 - viewBounds.Width / 2,
               (d.Y - d.Z / 5 * 16 - viewBounds.Y) * 2 - viewBounds.Height / 2);
             // A mirrored sprite is scaled by -1 about its left edge, so it is shifted one tile
-            // (32, or 64 after the 2x magnification) to land in the same cell. Here 32 is added
-            // before the transform scale.
+            // (32, or 64 after the 2x magnification) to land in the same cell. The translation
+            // comes after the scale, so the magnified 64 is added here.
             if (dir == -1) {
-              position.X += 32;
+              position.X += 64;
             }
             g.SpriteBatch.Transform =
               Matrix.Scaling(dir * 2, 2, 1) *
