@@ -45,8 +45,6 @@ namespace GustFront {
 		public bool AsBoolean() { return Convert.ToBoolean(Instance, CultureInfo.InvariantCulture); }
 		public string AsString() { return Instance == null ? null : Convert.ToString(Instance, CultureInfo.InvariantCulture); }
 
-		public override string ToString() { return AsString() ?? "null"; }
-
 		public static implicit operator ScriptValue(bool v) { return new ScriptValue(v); }
 		public static implicit operator ScriptValue(byte v) { return new ScriptValue(v); }
 		public static implicit operator ScriptValue(short v) { return new ScriptValue(v); }
