@@ -19,12 +19,12 @@ public class AreaTests {
 	}
 
 	/// <summary>Runs the script as the area process of A_TOWN; Close() ends the game.</summary>
-	static string Play(string town) {
+	static string Play(string town, bool vehicle = true) {
 		var floor = new List<string>();
 		for(int x = 0; x < 10; x++) { for(int y = 0; y < 10; y++) { floor.Add(x + ", " + y + ", 0, 1"); } }
 		return GameHost.Play(
 			"LoadData(1, \"Texture\", \"Texture.ini\")\nLoadTexture(T_AREA)\nLoadTexture(T_HERO)\nLoadData(1, \"ActorMaterial\", \"Material.ini\")\n"
-			+ "LoadData(1, \"Area\", \"Area.ini\")\nLoadData(1, \"Hero\", \"Hero.ini\")\nLoadData(1, \"Vehicle\", \"Vehicle.ini\")\nLoadData(1, \"Shader\", \"Shader.ini\")\n"
+			+ "LoadData(1, \"Area\", \"Area.ini\")\nLoadData(1, \"Hero\", \"Hero.ini\")\n" + (vehicle ? "LoadData(1, \"Vehicle\", \"Vehicle.ini\")\n" : "") + "LoadData(1, \"Shader\", \"Shader.ini\")\n"
 			+ "BeginAreaEngine(\"Script/Engine.txt\", 5)\nwhile true\n  yield\nend",
 			"Script/Engine.txt", "Out(arg1)\np = BeginAreaProcess(A_TOWN, \"Script/Town.txt\", 7)\nOut(p == BeginAreaProcess(A_TOWN, \"Script/None.txt\"))",
 			"Script/Town.txt", town,
@@ -109,6 +109,15 @@ public class AreaTests {
 		Assert.DoesNotContain("draw 640x480 640x480 src=all", f[8]);
 		Assert.Contains("src=(0,0,32,32) pos=(160,80) scale=(2,2)", Draw(f[8], "tiles", 160, 80));
 		Assert.Contains("src=(32,0,64,32) pos=(352,208) scale=(-2,2)", Draw(f[8], "hero", 352, 208));
+	}
+
+	[Fact]
+	public void AnAreaGameWithoutVehiclesDrawsItsHeroAndTestsCollision() {
+		// Forgets the Vehicles that earlier tests loaded, as a new process has none.
+		((System.Collections.IDictionary)typeof(Element).GetField("theTypes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))["Vehicle"] = new List<Element>();
+		string log = Play(Ready + "yield\nOut(TestCollision(H_ONE, 3, 2)[1])\nClose()", false);
+		Assert.Equal(false, GameHost.Output[2]);
+		Assert.Contains(Frames(log), f => Draw(f, "hero", 304, 224) != null);
 	}
 
 	[Fact]

@@ -57,7 +57,7 @@ namespace GustFront {
 
 		public static Element[] GetElements(string typeName) {
 			List<Element> list;
-			return theTypes.TryGetValue(typeName, out list) && list.Count > 0 ? list.ToArray() : null;
+			return theTypes.TryGetValue(typeName, out list) ? list.ToArray() : new Element[0];
 		}
 
 		/// <summary>
@@ -99,7 +99,7 @@ namespace GustFront {
 
 		/// <summary>Writes every element of a type name so that Load reads back the same values.</summary>
 		public static void Save(StreamWriter writer, string typeName) {
-			foreach(Element e in GetElements(typeName) ?? new Element[0]) {
+			foreach(Element e in GetElements(typeName)) {
 				writer.WriteLine("[{0}]", e.Tag);
 				foreach(string i in e.myNames) { writer.WriteLine("{0} = {1}", i, Format(e.myData[i])); }
 				writer.WriteLine();
