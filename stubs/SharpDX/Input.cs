@@ -78,7 +78,6 @@ namespace SharpDX.Windows {
 
 		public static void Run(Control form, RenderCallback renderCallback, bool useApplicationDoEvents = false) {
 			bool closed = false;
-			form.Disposed += (s, e) => closed = true;
 			Form f = form as Form;
 			if(f != null) { f.FormClosed += (s, e) => closed = true; }
 			while(true) {

@@ -27,7 +27,6 @@ namespace SharpDX.XACT3 {
 
 	public class AudioEngine : IDisposable {
 		private readonly AudioEngineSettings mySettings;
-		private readonly Dictionary<short, float> myVolumes = new Dictionary<short, float>();
 
 		public AudioEngine(CreationFlags flags, AudioEngineSettings settings) { mySettings = settings; }
 
@@ -37,7 +36,6 @@ namespace SharpDX.XACT3 {
 
 		public void SetVolume(short category, float volume) {
 			if(category < 0 || category >= mySettings.Categories.Count) { throw new ArgumentOutOfRangeException("category"); }
-			myVolumes[category] = volume;
 			Trace.WriteLine(string.Format("sound: volume {0} = {1}", mySettings.Categories[category], volume));
 		}
 
