@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -12,12 +11,6 @@ using Xunit;
 // The area engine (003_StdAreaEngine): Boot loads the data, starts the area engine, whose module
 // starts the area process that runs the test's script.
 public class AreaTests {
-	static string Png(string name, int width, int height) {
-		string path = Path.Combine(Path.GetTempPath(), name + Guid.NewGuid().ToString("N") + ".png");
-		using(var b = new Bitmap(width, height)) { b.Save(path, ImageFormat.Png); }
-		return path.Replace("\\", "\\\\");
-	}
-
 	/// <summary>Runs the script as the area process of A_TOWN; Close() ends the game.</summary>
 	static string Play(string town, bool vehicle = true) {
 		var floor = new List<string>();
@@ -28,7 +21,7 @@ public class AreaTests {
 			+ "BeginAreaEngine(\"Script/Engine.txt\", 5)\nwhile true\n  yield\nend",
 			"Script/Engine.txt", "Out(arg1)\np = BeginAreaProcess(A_TOWN, \"Script/Town.txt\", 7)\nOut(p == BeginAreaProcess(A_TOWN, \"Script/None.txt\"))",
 			"Script/Town.txt", town,
-			"Data/Slot01/Texture.ini", "[T_AREA]\nPath = \"" + Png("tiles", 128, 64) + "\"\n[T_HERO]\nPath = \"" + Png("hero", 64, 32) + "\"\n",
+			"Data/Slot01/Texture.ini", "[T_AREA]\nPath = \"" + GameHost.Png("tiles", 128, 64) + "\"\n[T_HERO]\nPath = \"" + GameHost.Png("hero", 64, 32) + "\"\n",
 			"Data/Slot01/Material.ini", "[M_HERO]\nTexture = \"T_HERO\"\nStand = {0, 0, 0, 1, 1}\nWalk = {0, 0, 0, -2, 1}\n[M_WIDE]\nTexture = \"T_HERO\"\nStand = {0, 0, 0, 1, 1, 1, 0, 0, 2, 1}\n",
 			"Data/Slot01/Area.ini", "[A_TOWN]\nTexture = \"T_AREA\"\nMag = false\nMaterials = {1, 0, 1, 2, 1, 2, 3, 0, 3, -5, 0, 4}\nBlocks = {\"B1\", 0, 0, 10, 10, \"B2\", 100, 100, 10, 10}\n"
 				+ "[A_BAD]\nTexture = \"T_AREA\"\nMaterials = {1, 0, 1}\nBlocks = {\"B3\", 0, 0, 10, 10}\n",
@@ -77,8 +70,6 @@ public class AreaTests {
 		Assert.IsAssignableFrom<IOException>(e.InnerException.InnerException.InnerException);
 	}
 
-	static string[] Frames(string log) { return log.Split(new[] { "frame: " }, StringSplitOptions.RemoveEmptyEntries); }
-
 	static string Draw(string frame, string texture, int x, int y) {
 		return frame.Split('\n').FirstOrDefault(l => l.Contains(" " + texture) && l.Contains(string.Format("pos=({0},{1})", x, y)));
 	}
@@ -89,7 +80,7 @@ public class AreaTests {
 			+ "LinkView()\nyield\nShiftView(0, 0)\nChangeVisibility(0, 0)\nyield\nChangeVisibility(0, 0, 4, 4)\nyield\nChangeVisibility(0, 0, 0, 1, 1, 0)\nyield\n"
 			+ "ChangeVisibility()\nChangeBGTex(3)\nfx = AddAreaEffect(\"S_FX\")\nyield\nChangeBGTex()\nRemoveAreaEffect(fx)\nA_TOWN.Mag = true\nH_ONE.Motion = \"Walk\"\nyield\nClose()");
 		Assert.Equal(new object[] { 80, 80, 100, 50 }, GameHost.Output.Skip(2).ToArray());
-		string[] f = Frames(log).Where(x => x.Contains("tiles")).ToArray();
+		string[] f = GameHost.Frames(log).Where(x => x.Contains("tiles")).ToArray();
 		Assert.Equal(9, f.Length);
 		Assert.StartsWith("106 draws", f[0]);
 		string floor = Draw(f[0], "tiles", 304, 224), hero = Draw(f[0], "hero", 304, 224);
@@ -117,7 +108,7 @@ public class AreaTests {
 		((System.Collections.IDictionary)typeof(Element).GetField("theTypes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))["Vehicle"] = new List<Element>();
 		string log = Play(Ready + "yield\nOut(TestCollision(H_ONE, 3, 2)[1])\nClose()", false);
 		Assert.Equal(false, GameHost.Output[2]);
-		Assert.Contains(Frames(log), f => Draw(f, "hero", 304, 224) != null);
+		Assert.Contains(GameHost.Frames(log), f => Draw(f, "hero", 304, 224) != null);
 	}
 
 	[Fact]

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using GustFront;
@@ -45,8 +48,7 @@ public static class GameHost {
 		public int Frames;
 		public Closer() : base(null) { }
 		public override void Tick(TimeSpan delta) { if(++Frames == 600) { EndOfAction(); } }
-		public override void EndOfAction() { foreach(Form f in new List<Form>(EnumerateForms())) { f.Close(); } }
-		static IEnumerable<Form> EnumerateForms() { foreach(Form f in Application.OpenForms) { yield return f; } }
+		public override void EndOfAction() { foreach(Form f in Application.OpenForms.Cast<Form>().ToArray()) { f.Close(); } }
 	}
 
 	/// <summary>A new game folder: the shipped data, the given Boot module and files (path, text).</summary>
@@ -109,4 +111,14 @@ public static class GameHost {
 	}
 
 	public static List<object> Output { get { return TestCommands.Output; } }
+
+	/// <summary>A new blank PNG file; its path as a script string literal holds it.</summary>
+	public static string Png(string name, int width, int height) {
+		string path = Path.Combine(Path.GetTempPath(), name + Guid.NewGuid().ToString("N") + ".png");
+		using(var b = new Bitmap(width, height)) { b.Save(path, ImageFormat.Png); }
+		return path.Replace("\\", "\\\\");
+	}
+
+	/// <summary>The frames the stand-in renderer wrote, each starting with its draw count.</summary>
+	public static string[] Frames(string log) { return log.Split(new[] { "frame: " }, StringSplitOptions.RemoveEmptyEntries); }
 }

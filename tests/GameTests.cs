@@ -1,6 +1,4 @@
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -10,18 +8,12 @@ using Xunit;
 public class GameTests {
 	static string[] Lines(string log, string part) { return log.Split('\n').Where(l => l.Contains(part)).Select(l => l.Trim()).ToArray(); }
 
-	static string Png(int width, int height) {
-		string path = Path.Combine(Path.GetTempPath(), "mr_" + Guid.NewGuid().ToString("N") + ".png");
-		using(var b = new Bitmap(width, height)) { b.Save(path, ImageFormat.Png); }
-		return path;
-	}
-
 	[Fact]
 	public void BootShowsTheTitleUntilZ() {
 		string boot = File.ReadAllText(Path.Combine(GameHost.DataFolder, "Script", "Boot.txt"));
 		string log = GameHost.Play("Out(Window())\nKey(90, false)\nyield\nKey(90, true)\n" + boot + "\nKey(90, false)");
 		Assert.Equal("MortalRoar 640x480", GameHost.Output[0]);
-		string[] frames = log.Split(new[] { "frame: " }, StringSplitOptions.RemoveEmptyEntries);
+		string[] frames = GameHost.Frames(log);
 		string title = frames.First(f => f.Contains("draw 640x480 1x1 src=all pos=(160,190) scale=(320,100) color=FF000080"));
 		Assert.Contains("draw 640x480 640x480 src=(0,0,320,100) pos=(160,190)", title);
 		Assert.Matches("draw 640x480 128x(16|32) src=all pos=", title);
@@ -61,7 +53,7 @@ public class GameTests {
 	[Fact]
 	public void TexturesLoadOnceAndUnload() {
 		string log = GameHost.Play("LoadData(1, \"Texture\", \"t.ini\")\nOut(LoadTexture(T_TILES), LoadTexture(T_TILES))\nimg = CreateImage(T_TILES)\nOut(img.Width, img.Height, UnloadTexture(T_TILES), UnloadTexture(T_TILES))",
-			"Data/Slot01/t.ini", "[T_TILES]\nPath = \"" + Png(96, 64).Replace("\\", "\\\\") + "\"\n");
+			"Data/Slot01/t.ini", "[T_TILES]\nPath = \"" + GameHost.Png("mr_", 96, 64) + "\"\n");
 		Assert.Equal(new object[] { true, false, 96, 64, true, false }, GameHost.Output.ToArray());
 	}
 
@@ -116,10 +108,10 @@ public class GameTests {
 			+ "Out(img.X, img.Y, img.Width, img3.Width, img3.SrcX, img4.SrcWidth)\nimg3.SrcX = 48\np.Add(img3)\nc = p.Children\nOut(c[1] == fill, c[4] == img3)\n"
 			+ "p.Remove(fill)\nfull.Add(fill)\nOut(p.Children[1] == lab, fill.Parent == full)\np.X = 15\np.Color = -2130706433\np.SetClientBounds(0, 0, 150, 80)\n"
 			+ "Out(p.X, p.ClientWidth, p.Color, lab.Text)\nwrap = CreatePanel(img2)\nOut(wrap.Width, img2.Parent == wrap)\nimg2.Visible = false\nyield\np.Dispose()\nyield\nOut(p.Children)",
-			"Data/Slot01/t.ini", "[T_IMG]\nPath = \"" + Png(96, 64).Replace("\\", "\\\\") + "\"\n");
+			"Data/Slot01/t.ini", "[T_IMG]\nPath = \"" + GameHost.Png("mr_", 96, 64) + "\"\n");
 		Assert.Equal(new object[] { 640, 480, 640, 1, 2, "Hi", true, 30, 40, 96, 16, 32, 16, true, true, true, true, 15, 150, -2130706433, "Ho", 64, true }, GameHost.Output.Take(23).ToArray());
 		Assert.Empty((System.Collections.IList)GameHost.Output[23]);
-		string frame = log.Split(new[] { "frame: " }, StringSplitOptions.None).First(f => f.Contains("800000FF"));
+		string frame = GameHost.Frames(log).First(f => f.Contains("800000FF"));
 		Assert.Contains("draw 640x480 1x1 src=all pos=(5,5) scale=(50,20) color=FFFF0000", frame);
 		Assert.Contains("draw 640x480 640x480 src=(0,0,640,480) pos=(0,0) scale=(1,1) color=FFFFFFFF", frame);
 		Assert.Contains("draw 640x480 1x1 src=all pos=(15,20) scale=(200,100) color=800000FF", frame);

@@ -11,7 +11,7 @@ public class ScriptHost : ScriptEngine {
 
 	static ScriptManager NewManager() { var m = new ScriptManager(null); m.Fire(); return m; }
 
-	public ScriptHost() : base(null, Manager) { }
+	public ScriptHost(UnregisterActionCallback unreg = null) : base(unreg, Manager) { }
 
 	public static ModuleInfo Module(string script) {
 		string path = Path.Combine(Path.GetTempPath(), "mr_" + Guid.NewGuid().ToString("N") + ".txt");

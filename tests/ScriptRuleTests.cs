@@ -68,12 +68,9 @@ public class ScriptRuleTests {
 		Assert.True(engineEnded);
 	}
 
-	class EndingHost : ScriptEngine {
-		public int EndedProcesses;
-		public EndingHost(UnregisterActionCallback unreg, Counter c) : base(unreg, ScriptHost.Manager) { counter = c; }
+	class EndingHost : ScriptHost {
+		public EndingHost(UnregisterActionCallback unreg, Counter c) : base(unreg) { counter = c; }
 		readonly Counter counter;
-		public void Step() { TickAllProcess(TimeSpan.Zero); }
-		protected override void EndProcess(ActionProcessInfo api) { base.EndProcess(api); EndedProcesses++; }
 		protected override System.Collections.Generic.IDictionary<string, CommandImpl> GetCommandMap() {
 			var map = base.GetCommandMap();
 			map["Start"] = p => { RunProcessAction(counter); return null; };
