@@ -97,6 +97,7 @@ public class AreaTests {
 		Assert.StartsWith("5 draws", f[6]);
 		Assert.Contains("src=(64,0,96,32)", f[7]);
 		Assert.Contains("draw 640x480 640x480 src=all pos=(0,0) scale=(1,1) color=FFFFFFFF", f[7]);
+		Assert.DoesNotContain("reads its own target", log);
 		Assert.DoesNotContain("draw 640x480 640x480 src=all", f[8]);
 		Assert.Contains("src=(0,0,32,32) pos=(160,80) scale=(2,2)", Draw(f[8], "tiles", 160, 80));
 		Assert.Contains("src=(32,0,64,32) pos=(352,208) scale=(-2,2)", Draw(f[8], "hero", 352, 208));

@@ -79,7 +79,7 @@ namespace RVII {
 			// string as the result.
 			result = (string)null;
 			switch(name) {
-				case "IsCreated": result = c.State == SharpDX.XACT3.CueState.CreateD; break;
+				case "IsCreated": result = c.State == SharpDX.XACT3.CueState.Created; break;
 				case "IsPaused": result = c.State == SharpDX.XACT3.CueState.Paused; break;
 				case "IsPlaying": result = c.State == SharpDX.XACT3.CueState.Playing; break;
 				case "IsPrepared": result = c.State == SharpDX.XACT3.CueState.Prepared; break;

@@ -53,7 +53,9 @@ namespace RVII {
 			if(t.Instance == null) {
 				// Stays at most one texture: a second load of the same entry is a no-op that
 				// returns false.
-				t.Instance = Texture.FromStream(RVIIManager.Global.GraphicsDevice, RVIIManager.Global.GetStreamToRead(t.GetData("Path").AsString()), -1, -1, 1, SDCore.Usage.None, SDCore.Format.A8R8G8B8, SDCore.Pool.Managed, SDCore.Filter.None, SDCore.Filter.None, 0);
+				using(Stream str = RVIIManager.Global.GetStreamToRead(t.GetData("Path").AsString())) {
+					t.Instance = Texture.FromStream(RVIIManager.Global.GraphicsDevice, str, -1, -1, 1, SDCore.Usage.None, SDCore.Format.A8R8G8B8, SDCore.Pool.Managed, SDCore.Filter.None, SDCore.Filter.None, 0);
+				}
 				return true;
 			}
 			return false;
@@ -215,13 +217,16 @@ namespace RVII {
 			// Flushes the batch in progress so earlier sprites are drawn before the effect
 			// replaces the pixel pipeline.
 			d.SpriteBatch.End();
+			// ShaderTex is the render target being drawn into, so the effect reads a copy of it
+			// in WndTex.
+			using(Surface scene = RVIIManager.Global.ShaderTex.GetSurfaceLevel(0))
+			using(Surface copy = RVIIManager.Global.WndTex.GetSurfaceLevel(0)) { d.SpriteBatch.Device.StretchRectangle(scene, null, copy, null, TextureFilter.None); }
 			d.SpriteBatch.Begin(SpriteFlags.DoNotSaveState);
-			// The effect returns the number of passes, and the shader texture is drawn once per
-			// pass.
+			// The effect returns the number of passes, and the copy is drawn once per pass.
 			int pass = fx.Begin(FX.DoNotSaveState);
 			for(int i = 0; i < pass; ++i) {
 				fx.BeginPass(i);
-				d.SpriteBatch.Draw(RVIIManager.Global.ShaderTex, GSConv.Color(Color.White));
+				d.SpriteBatch.Draw(RVIIManager.Global.WndTex, GSConv.Color(Color.White));
 				fx.EndPass();
 			}
 			fx.End();

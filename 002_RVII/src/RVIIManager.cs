@@ -67,7 +67,7 @@ namespace RVII {
 				else if(Util.CaseInsensitiveEquals(typeName, "Shader")) {
 					Element[] shaders = Element.Load(output, typeName, typeof(ShaderInfo));
 					// Each shader's effect is compiled on the current device when it is loaded.
-					foreach(ShaderInfo i in shaders) { i.Instance = Effect.FromStream(myDev, GetStreamToRead(i.GetData("Path").AsString()), ShaderFlags.OptimizationLevel1); }
+					foreach(ShaderInfo i in shaders) { using(Stream str = GetStreamToRead(i.GetData("Path").AsString())) { i.Instance = Effect.FromStream(myDev, str, ShaderFlags.OptimizationLevel1); } }
 					return shaders;
 				}
 				else if(Util.CaseInsensitiveEquals(typeName, "WaveBank")) { return Element.Load(output, typeName, typeof(WaveInfo)); }
@@ -165,11 +165,11 @@ namespace RVII {
 			// The boot script's callback is EndOfTheGame, so when it finishes every other action
 			// is ended as well.
 			RegisterAction(new BootEngine(EndOfTheGame, null, ParseModule(screen.GetData("Boot").AsString())));
+			myPrevTick = Stopwatch.GetTimestamp();
 			RenderLoop.Run(myForm, () => {
 				long tick = Stopwatch.GetTimestamp();
 				// Converts Stopwatch ticks to TimeSpan ticks (100 ns); on the first frame
-				// myPrevTick is 0, so the first delta covers the whole time since the timestamp
-				// origin.
+				// myPrevTick is the start of the loop, so the first delta covers only that frame.
 				Tick(new TimeSpan((tick - myPrevTick) * TimeSpan.TicksPerSecond / Stopwatch.Frequency));
 				Render(null);
 				myPrevTick = tick;

@@ -99,8 +99,8 @@ namespace RVII {
 				DataRectangle w = data.Tex.LockRectangle(0, LockFlags.None);
 				for(int i = 0; i < s.Height; i++) {
 					// The source rows are 4*Width bytes apart and the texture rows Pitch bytes
-					// apart, so the copy goes row by row.
-					System.Runtime.InteropServices.Marshal.Copy(b, 4 * s.Width * i, (IntPtr)(w.DataPointer.ToInt64() + w.Pitch * i), w.Pitch);
+					// apart, so the copy goes row by row, 4*Width bytes each.
+					System.Runtime.InteropServices.Marshal.Copy(b, 4 * s.Width * i, (IntPtr)(w.DataPointer.ToInt64() + w.Pitch * i), 4 * s.Width);
 				}
 				data.Tex.UnlockRectangle(0);
 				tmap.Add(key, data);

@@ -52,7 +52,8 @@ namespace SharpDX.Direct3D9 {
 
 	public class Surface : IDisposable {
 		internal readonly string Name;
-		internal Surface(string name) { Name = name; }
+		internal readonly Texture Owner;
+		internal Surface(string name, Texture owner = null) { Name = name; Owner = owner; }
 		public void Dispose() { }
 	}
 
@@ -90,7 +91,11 @@ namespace SharpDX.Direct3D9 {
 			}
 		}
 
-		internal void Record(string draw) { myFrame.Add(string.Format("draw {0} {1}", myTarget.Name, draw)); }
+		/// <summary>No pixels are copied; the copy is recorded in the frame.</summary>
+		public void StretchRectangle(Surface source, RawRectangle? sourceRect, Surface dest, RawRectangle? destRect, TextureFilter filter) { myFrame.Add(string.Format("copy {0} to {1}", source.Name, dest.Name)); }
+
+		/// <summary>A draw that samples the texture it renders into is marked, as its result is undefined.</summary>
+		internal void Record(Texture texture, string draw) { myFrame.Add(string.Format("draw {0} {1}{2}", myTarget.Name, draw, myTarget.Owner == texture ? " (reads its own target)" : "")); }
 		public void Dispose() { }
 	}
 
@@ -107,7 +112,6 @@ namespace SharpDX.Direct3D9 {
 
 		/// <summary>Reads the image size with System.Drawing; the name is the file's name.</summary>
 		public static Texture FromStream(Device device, Stream stream, int width, int height, int levelCount, Usage usage, Format format, Pool pool, Filter filter, Filter mipFilter, int colorKey) {
-			using(stream)
 			using(System.Drawing.Image image = System.Drawing.Image.FromStream(stream)) {
 				FileStream file = stream as FileStream;
 				return new Texture(image.Width, image.Height, file != null ? Path.GetFileName(file.Name) : image.Width + "x" + image.Height);
@@ -115,15 +119,19 @@ namespace SharpDX.Direct3D9 {
 		}
 
 		public SurfaceDescription GetLevelDescription(int level) { return new SurfaceDescription { Width = myWidth, Height = myHeight, Format = Format.A8R8G8B8 }; }
-		public Surface GetSurfaceLevel(int level) { return new Surface(myName); }
+		public Surface GetSurfaceLevel(int level) { return new Surface(myName, this); }
 
-		/// <summary>The texture's own pixel memory, 4 bytes a pixel.</summary>
+		/// <summary>
+		/// The texture's own pixel memory, 4 bytes a pixel; as a driver may, it pads each row to a
+		/// multiple of 256 bytes, so Pitch can exceed 4 * width.
+		/// </summary>
 		public DataRectangle LockRectangle(int level, LockFlags flags) {
+			int pitch = (4 * myWidth + 255) / 256 * 256;
 			if(myBits == IntPtr.Zero) {
-				myBits = Marshal.AllocHGlobal(4 * myWidth * myHeight);
-				Marshal.Copy(new byte[4 * myWidth * myHeight], 0, myBits, 4 * myWidth * myHeight);
+				myBits = Marshal.AllocHGlobal(pitch * myHeight);
+				Marshal.Copy(new byte[pitch * myHeight], 0, myBits, pitch * myHeight);
 			}
-			return new DataRectangle(myBits, 4 * myWidth);
+			return new DataRectangle(myBits, pitch);
 		}
 
 		public void UnlockRectangle(int level) { }
@@ -148,7 +156,7 @@ namespace SharpDX.Direct3D9 {
 		public void Draw(Texture texture, ColorBGRA color, RawRectangle? sourceRect = null, Vector3? center = null, Vector3? position = null) {
 			Vector3 at = Vector3.TransformCoordinate(position ?? Vector3.Zero, Transform);
 			string source = sourceRect.HasValue ? string.Format("({0},{1},{2},{3})", sourceRect.Value.Left, sourceRect.Value.Top, sourceRect.Value.Right, sourceRect.Value.Bottom) : "all";
-			myDevice.Record(string.Format(CultureInfo.InvariantCulture, "{0} src={1} pos=({2:0.##},{3:0.##}) scale=({4:0.##},{5:0.##}) color={6:X8}",
+			myDevice.Record(texture, string.Format(CultureInfo.InvariantCulture, "{0} src={1} pos=({2:0.##},{3:0.##}) scale=({4:0.##},{5:0.##}) color={6:X8}",
 				texture.Name, source, at.X, at.Y, Transform.M11, Transform.M22, color.ToBgra()));
 		}
 
@@ -174,7 +182,7 @@ namespace SharpDX.Direct3D9 {
 		public static Effect FromStream(Device device, Stream stream, ShaderFlags flags) {
 			Effect fx = new Effect();
 			int depth = 0;
-			using(StreamReader reader = new StreamReader(stream)) {
+			using(StreamReader reader = new StreamReader(stream, System.Text.Encoding.UTF8, true, 1024, true)) {
 				for(string line = reader.ReadLine(); line != null; line = reader.ReadLine()) {
 					Match m = theDeclaration.Match(line);
 					if(depth == 0 && m.Success) { fx.myValues[m.Groups[2].Value] = Parse(m.Groups[1].Value, m.Groups[3].Value.Trim()); }

@@ -7,7 +7,7 @@ using System.IO;
 
 namespace SharpDX.XACT3 {
 	public enum CreationFlags { None = 0 }
-	[Flags] public enum CueState { CreateD = 1, Preparing = 2, Prepared = 4, Playing = 8, Stopping = 16, Stopped = 32, Paused = 64 }
+	[Flags] public enum CueState { Created = 1, Preparing = 2, Prepared = 4, Playing = 8, Stopping = 16, Stopped = 32, Paused = 64 }
 	[Flags] public enum StopFlags { Release = 0, Immediate = 1 }
 
 	internal static class NameList {
