@@ -39,6 +39,9 @@ public class UtilCommandTests {
 		Assert.Equal(2, o[0]);
 		Assert.True((int)o[1] < 0);
 		Assert.Equal(new object[] { 0, 0, true, false, true, true }, o.GetRange(2, 6).ToArray());
+		o = ScriptHost.Run("Out(Compare(\"e\u0301e\u0301\", 1, \"e\u0301e\u0301\", 1, 3), Compare(\"e\u0301a\", 1, \"e\u0301ab\", 1, 3))");
+		Assert.Equal(0, o[0]);
+		Assert.True((int)o[1] < 0);
 	}
 
 	[Fact]

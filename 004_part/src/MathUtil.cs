@@ -25,11 +25,15 @@ public class MathUtil : IHasCommand
 		{
 			return rnd.NextDouble();
 		}
+		else if (@params.Length == 1)
+		{
+			// One argument is the exclusive upper bound, so GetRandom(6) yields 0 to 5.
+			return rnd.Next(@params[0].AsInt32());
+		}
 		else
 		{
 			// Two-argument form: the lower bound is inclusive and the upper exclusive, so
-			// GetRandom(1, 7) yields 1 to 6. Exactly one argument still reads the second
-			// parameter.
+			// GetRandom(1, 7) yields 1 to 6.
 			return rnd.Next(@params[0].AsInt32(), @params[1].AsInt32());
 		}
 	}

@@ -83,23 +83,23 @@ public class StringUtil : IHasCommand
 			arg1 = new StringInfo(arg1).SubstringByTextElements(pos1 - 1);
 			arg2 = new StringInfo(arg2).SubstringByTextElements(pos2 - 1);
 
-			// Trims each side to count text elements. Since Length counts chars, a shorter string
-			// is left as it is.
-			if (arg1.Length >= count)
+			// Trims each side to count text elements; a shorter string is left as it is. The
+			// trimmed strings are compared whole, as count elements may span more chars.
+			if (new StringInfo(arg1).LengthInTextElements >= count)
 				arg1 = new StringInfo(arg1).SubstringByTextElements(0, count);
 
-			if (arg2.Length >= count)
+			if (new StringInfo(arg2).LengthInTextElements >= count)
 				arg2 = new StringInfo(arg2).SubstringByTextElements(0, count);
 
 			if (@params.Length == 5)
 			{
-				return String.Compare(arg1, 0, arg2, 0, count, false, CultureInfo.InvariantCulture);
+				return String.Compare(arg1, arg2, false, CultureInfo.InvariantCulture);
 			}
 			else
 			{
 				bool ignore = (@params[5].AsBoolean());
 
-				return String.Compare(arg1, 0, arg2, 0, count, ignore, CultureInfo.InvariantCulture);
+				return String.Compare(arg1, arg2, ignore, CultureInfo.InvariantCulture);
 			}
 		}
 	}
