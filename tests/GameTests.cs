@@ -107,7 +107,7 @@ public class GameTests {
 			+ "img = CreateImage(T_IMG, 30, 40)\nimg2 = CreateImage(T_IMG, 0, 0, 64, 64)\nimg3 = CreateImage(T_IMG, 1, 2, 32, 0, 16, 16)\nimg4 = CreateImage(T_IMG, 0, 0, 32, 32, 0, 0, 16, 16)\n"
 			+ "Out(img.X, img.Y, img.Width, img3.Width, img3.SrcX, img4.SrcWidth)\nimg3.SrcX = 48\np.Add(img3)\nc = p.Children\nOut(c[1] == fill, c[4] == img3)\n"
 			+ "p.Remove(fill)\nfull.Add(fill)\nOut(p.Children[1] == lab, fill.Parent == full)\np.X = 15\np.Color = -2130706433\np.SetClientBounds(0, 0, 150, 80)\n"
-			+ "Out(p.X, p.ClientWidth, p.Color, lab.Text)\nwrap = CreatePanel(img2)\nOut(wrap.Width, img2.Parent == wrap)\nimg2.Visible = false\nyield\np.Dispose()\nyield\nOut(p.Children)",
+			+ "Out(p.X, p.ClientWidth, p.Color, lab.Text)\nwrap = CreatePanel(img2)\nOut(wrap.Width, img2.Parent == wrap)\nimg2.Visible = false\nwrap2 = CreatePanel(CreateFill(8, 6, 20, 10, -16711936))\nyield\np.Dispose()\nyield\nOut(p.Children)",
 			"Data/Slot01/t.ini", "[T_IMG]\nPath = \"" + GameHost.Png("mr_", 96, 64) + "\"\n");
 		Assert.Equal(new object[] { 640, 480, 640, 1, 2, "Hi", true, 30, 40, 96, 16, 32, 16, true, true, true, true, 15, 150, -2130706433, "Ho", 64, true }, GameHost.Output.Take(23).ToArray());
 		Assert.Empty((System.Collections.IList)GameHost.Output[23]);
@@ -121,5 +121,6 @@ public class GameTests {
 		Assert.Contains("draw 640x480 1x1 src=all pos=(15,110) scale=(200,10) color=3FFFFFFF", frame);
 		Assert.Contains("draw 640x480 640x480 src=(0,0,64,64) pos=(0,0) scale=(1,1) color=FFFFFFFF", frame);
 		Assert.DoesNotContain("src=(0,0,64,64) pos=(0,0) scale=(1,1) color=FFFFFFFF\ndraw 640x480 mr_", frame);
+		Assert.Contains("draw 640x480 1x1 src=all pos=(0,0) scale=(20,10) color=FF00FF00\ndraw 640x480 640x480 src=(0,0,20,10) pos=(8,6)", frame);
 	}
 }

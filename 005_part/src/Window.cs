@@ -418,10 +418,11 @@ public class Window: IHasCommand {
 			wo.ClientBounds = new Rectangle( 0, 0, wo.Bounds.Width, wo.Bounds.Height );
 		}else if( @params.Length == 1 ) {
 			WindowObject wo2 = (WindowObject)@params[0].Instance;
-			// The wrapper takes over the wrapped object's position. The wrapped object's own
-			// Bounds are not changed, so it is offset again by the panel's location when drawn.
+			// The wrapper takes over the wrapped object's position, and the wrapped object moves
+			// to the panel's origin, since the panel's location offsets it when drawn.
 			wo.Bounds = wo2.Bounds;
 			wo.ClientBounds = new Rectangle( 0, 0, wo2.Bounds.Width, wo2.Bounds.Height );
+			wo2.Bounds = new Rectangle( Point.Empty, wo2.Bounds.Size );
 			wo.Add( wo2 );
 		}else{
 			wo.Bounds = RVIIManager.Global.GetViewBounds();
